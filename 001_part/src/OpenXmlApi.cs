@@ -15,7 +15,7 @@ public static partial class OpenXmlApi
         IHostApplicationLifetime lifetime =
             (IHostApplicationLifetime)httpContext.RequestServices.GetService(typeof(IHostApplicationLifetime));
 
-        AsyncBuilder builder = ExtraTopLevelOperators.DefaultAsyncBuilder;
+        FSharpAsyncBuilder builder = ExtraTopLevelOperators.DefaultAsyncBuilder;
 
         FSharpFunc<string, FSharpAsync<Document>> getPackageTree =
             FuncConvert.FromFunc((string filePath) =>

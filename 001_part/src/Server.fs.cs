@@ -25,7 +25,7 @@ public static class Server
     public static RemotingOptions<HttpContext, IOpenXmlApi> webApp { get; } 
 
     [EntryPoint]
-    public static int main(string[] args)
+    public static int Main(string[] args)
     {
         // Without an address there is nothing to listen on, so startup stops here. The args in the
         // message will always be empty.
