@@ -83,13 +83,6 @@ public class ServerTests : IClassFixture<RunningServer>
         return part;
     }
 
-    static string ReadPart(string path, string uri)
-    {
-        using (Package package = Package.Open(path, FileMode.Open, FileAccess.Read))
-        using (var reader = new StreamReader(package.GetPart(new Uri(uri, UriKind.Relative)).GetStream()))
-            return reader.ReadToEnd();
-    }
-
     [Fact]
     public void StartWithoutAddressThrows()
     {
@@ -150,8 +143,8 @@ public class ServerTests : IClassFixture<RunningServer>
     {
         string path = MakePackage();
         Assert.Equal((HttpStatusCode.OK, "null"), server.Call("setPartContent", path, "/word/styles.xml", "<styles>new</styles>"));
-        Assert.Equal("<styles>new</styles>", ReadPart(path, "/word/styles.xml"));
-        Assert.Equal(DocumentXml, ReadPart(path, "/word/document.xml"));
+        Assert.Equal("<styles>new</styles>", OpenXmlApi.getPartContent(path, "/word/styles.xml"));
+        Assert.Equal(DocumentXml, OpenXmlApi.getPartContent(path, "/word/document.xml"));
         (HttpStatusCode status, string body) = server.Call("setPartContent", path, "/word/missing.xml", "x");
         Assert.Equal(HttpStatusCode.OK, status);
         Assert.False(string.IsNullOrEmpty(JsonSerializer.Deserialize<string>(body)));
