@@ -35,9 +35,7 @@ public static partial class OpenXmlApi
 
                             if (partUri.Contains(".xml"))
                             {
-                                XDocument xDoc = XDocument.Parse(content);
-                                string formattedContent = xDoc.ToString();
-                                return builder.Return(formattedContent);
+                                return builder.Return(XDocument.Parse(content).ToString());
                             }
 
                             return builder.Return(content);
@@ -107,15 +105,13 @@ public static partial class OpenXmlApi
     internal static FSharpAsync<string> FormatExceptionAsync(Exception ex)
     {
         Console.WriteLine(ex);
-        string formatted = ex.ToString();
-        return ExtraTopLevelOperators.DefaultAsyncBuilder.Return(formatted);
+        return ExtraTopLevelOperators.DefaultAsyncBuilder.Return(ex.ToString());
     }
 
     internal static FSharpAsync<FSharpOption<string>> ExceptionMessageAsync(Exception ex)
     {
         Console.WriteLine($"Error in setPartContent API: {ex}");
-        FSharpOption<string> message = FSharpOption<string>.Some(ex.Message);
-        return ExtraTopLevelOperators.DefaultAsyncBuilder.Return(message);
+        return ExtraTopLevelOperators.DefaultAsyncBuilder.Return(FSharpOption<string>.Some(ex.Message));
     }
 
     internal sealed partial class DocumentPartFactory : FSharpFunc<PackagePart, DocumentPart>

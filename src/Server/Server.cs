@@ -34,13 +34,12 @@ public static class Server
             throw new Exception($"Please specify server Url as first parameter. args=[|{string.Join("; ", args)}|]");
         }
 
-        WebApplicationBuilder _builder = WebApplication.CreateBuilder(args);
-        WebApplication _app = _builder.Build();
+        WebApplication app = WebApplication.CreateBuilder(args).Build();
         // The first argument is added as a listen address; any later arguments go only to the
         // builder's configuration.
-        _app.Urls.Add(args[0].ToString());
-        _app.UseRemoting(webApp);
-        _app.Run(null);
+        app.Urls.Add(args[0]);
+        app.UseRemoting(webApp);
+        app.Run();
         return 0;
     }
 }
